@@ -260,6 +260,7 @@ namespace PublishToVelvoNixAddIn
             try
             {
                 Form = new MainForm();
+                Form.Shown += (sender, e) => { updateThread = new Thread(checkAndUpdate); updateThread.Start(); };
                 Form.ReadyToPopulateLayers();
 				Form.ShowDialog(new WindowWrapper((IntPtr)ArcMap.Application.hWnd));
             }

@@ -363,7 +363,7 @@ namespace PublishToVelvoNixAddIn
 					if (string.IsNullOrEmpty(s))
 						return null;
 					
-					return new { KeyValue = json.Value<string>("value"), KeyId = s.Substring(s.LastIndexOf('/') + 1) };
+					return new { key = json.Value<string>("value"), id = s.Substring(s.LastIndexOf('/') + 1) };
 				}
 				return null;
 			}

@@ -140,7 +140,7 @@ namespace PublishToVelvoNixAddIn {
 
         private static string getIconName(string namePrefix, out string path) {
             string name = string.Format("symbol_{0}.png", namePrefix);
-            path = string.Format("{0}\\{1}", iconsDir, name);
+            path = Path.Combine(iconsDir, name);
             return name;
         }
     }

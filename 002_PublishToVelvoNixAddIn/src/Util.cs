@@ -5,7 +5,7 @@ using System.Text;
 using System.Security.Cryptography;
 using Newtonsoft.Json;
 using ESRI.ArcGIS.esriSystem;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using ICSharpCode.SharpZipLib.Zip;
 using System.IO;
 using System.Reflection;
@@ -103,7 +103,7 @@ namespace PublishToVelvoNixAddIn
 	                                while (fileLength > 0)
 	                                {
 										int bytesRead = fs.Read(buffer, 0, buffer.Length);
-	                                    crc.Update(buffer, 0, bytesRead);
+	                                    crc.Update(new ArraySegment<byte>(buffer, 0, bytesRead));
 										fileLength -= bytesRead;
 	                                }
 	                                entry.Crc = crc.Value;

@@ -50,8 +50,7 @@ namespace PublishToVelvoNixAddInLoader
             // a parent to work on.
             rkey.CreateSubKey("Implemented Categories").DeleteSubKey(cat);
             //open InprocServer32 subkey and delete CodeBase;InprocServer32 key must exist
-            rkey.OpenSubKey("InprocServer32", true);
-            rkey.DeleteSubKey("CodeBase", false);
+            rkey.OpenSubKey("InprocServer32", true).DeleteValue("CodeBase", false);
             rkey.Close();
         }
     }

@@ -184,9 +184,9 @@ namespace PublishToVelvoNixAddInLoader
             {
             }
 
-            // Marks the folder for deletion on the next start. If the delete above removed the
-            // folder, this write throws because the folder no longer exists.
-            File.WriteAllText(shadowCopyDir + "clean-it-up", "1");
+            // A folder the delete above could not remove is marked for deletion on the next start.
+            if (Directory.Exists(shadowCopyDir))
+                File.WriteAllText(shadowCopyDir + "clean-it-up", "1");
         }
         #endregion
 
