@@ -56,7 +56,7 @@ namespace Tests
             Assert.NotEqual(Path.Combine(TestPaths.InstallDir, "PublishToVelvoNix.dll"), plugin(window).Assembly.Location.Replace(@"\", "/"));
             Assert.Equal("VelvoNix Publisher", extension.ProductName);
             Assert.Equal("VelvoNix", ((IExtension)extension).Name);
-            Assert.Equal(TestPaths.InstallDir + @"\", plugin(window).GetField("pathOrigin", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+            Assert.Equal(TestPaths.InstallDir + Path.DirectorySeparatorChar, plugin(window).GetField("pathOrigin", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
 
             Exception closing = null;
             System.Threading.ThreadExceptionEventHandler failed = (sender, e) => closing = e.Exception;
@@ -105,7 +105,7 @@ namespace Tests
             Assert.Equal("MainForm", publisher.GetType().Name);
             Assert.Same(window, publisher.Owner);
             Assert.Same(window.App, plugin(window).Assembly.GetType("PublishToVelvoNixAddIn.ArcMapApplication").GetProperty("App").GetValue(null));
-            Assert.Equal(TestPaths.InstallDir + @"\", plugin(window).GetProperty("dllPath").GetValue(null));
+            Assert.Equal(TestPaths.InstallDir + Path.DirectorySeparatorChar, plugin(window).GetProperty("dllPath").GetValue(null));
             window.Close();
         }
     }

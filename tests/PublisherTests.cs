@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using ArcMap;
 using ESRI.ArcGIS.ArcMapUI;
 using ESRI.ArcGIS.Carto;
 using ESRI.ArcGIS.Display;
@@ -212,6 +213,7 @@ namespace Tests
             Assert.NotEmpty(key);
             Assert.NotEmpty((string)user.GetValue("ApiKeyId"));
 
+            publish();
             logIn("wrong");
             Assert.Contains("Checking user credentials|Error|Invalid user credentials.", log());
             Assert.Equal("", Registry.CurrentUser.OpenSubKey(UserKey).GetValue("ApiKey"));
@@ -338,11 +340,14 @@ namespace Tests
         [Fact]
         public void UpdateButtonShowsForAnotherVersionAndRunsTheUpdater()
         {
-            string installDir = Path.Combine(dataDir, "install");
+            var app = new MxApplication(new MxDocumentClass(map, documentId));
+            Host.Register(Path.Combine(TestPaths.InstallDir, "PublishToVelvoNixAddInLoader.dll"));
+            Host.Load(app);
+            // The loader hands the add-in the folder it is installed in.
+            string installed = Path.Combine(Path.GetDirectoryName(app.Extensions.Single().GetType().Assembly.Location), "PublishToVelvoNix.dll");
+            byte[] addIn = File.ReadAllBytes(installed);
             string version = Path.Combine(TestPaths.Site, "version");
-            Directory.CreateDirectory(installDir);
             Directory.CreateDirectory(Path.Combine(TestPaths.Site, "0.0.0.1"));
-            File.Copy(Path.Combine(TestPaths.InstallDir, "PublishToVelvoNix.dll"), Path.Combine(installDir, "PublishToVelvoNix.dll"));
             File.WriteAllText(Path.Combine(TestPaths.Site, "0.0.0.1", "PublishToVelvoNix10.2.dll"), "new add-in");
             File.WriteAllText(Path.Combine(TestPaths.Site, "0.0.0.1", "filelist"), "");
             try
@@ -356,15 +361,16 @@ namespace Tests
 
                 File.WriteAllText(version, "0.0.0.1");
                 open();
-                ControlSync.SetAppPath(installDir);
                 waitFor(() => onUi(() => find("buttonUpdate").Visible));
                 click("buttonUpdate");
                 waitFor(() => log().Any(row => row.StartsWith("Updating the add-in")));
                 Assert.Contains("Updating the add-in|Done|The add-in was updated. Restart ArcMap to use it.", log());
-                Assert.Equal("new add-in", File.ReadAllText(Path.Combine(installDir, "PublishToVelvoNix.dll")));
+                Assert.Equal("new add-in", File.ReadAllText(installed));
             }
             finally
             {
+                File.WriteAllBytes(installed, addIn);
+                app.Extensions.ForEach(extension => extension.Shutdown());
                 File.Delete(version);
                 Directory.Delete(Path.Combine(TestPaths.Site, "0.0.0.1"), true);
             }

@@ -361,6 +361,7 @@ namespace PublishToVelvoNixAddIn
             return new Options()
             {
                 ApiKey = Persistence.CurrentUserApiKey,
+                ApiKeyId = Persistence.CurrentUserApiKeyId,
                 Username = Form.Username,
                 Password = Form.Password,
                 UpdateExisting = Form.UpdateExisting,

@@ -96,7 +96,7 @@ namespace PublishToVelvoNixAddInLoader
 
                 Directory.CreateDirectory(shadowCopyDir);
 
-                dllPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\";
+                dllPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar;
 
                 // Every file in the install folder is copied, so the plug-in finds its
                 // dependencies next to itself.

@@ -40,6 +40,7 @@ builder.Logging.ClearProviders();
 builder.WebHost.ConfigureKestrel(o =>
 {
     o.Limits.MaxRequestBodySize = null;
+    o.Limits.MinRequestBodyDataRate = null;
     o.ListenAnyIP(443, listen => listen.UseHttps(cert, certPassword));
 });
 var app = builder.Build();
