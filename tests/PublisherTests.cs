@@ -343,8 +343,10 @@ namespace Tests
             var app = new MxApplication(new MxDocumentClass(map, documentId));
             Host.Register(Path.Combine(TestPaths.InstallDir, "PublishToVelvoNixAddInLoader.dll"));
             Host.Load(app);
-            // The loader hands the add-in the folder it is installed in.
-            string installed = Path.Combine(Path.GetDirectoryName(app.Extensions.Single().GetType().Assembly.Location), "PublishToVelvoNix.dll");
+            // The loader hands the add-in the folder it is installed in, in the form it computed.
+            string installFolder = (string)app.Extensions.Single().GetType().GetField("dllPath").GetValue(null);
+            ControlSync.SetAppPath(installFolder);
+            string installed = Path.Combine(installFolder, "PublishToVelvoNix.dll");
             byte[] addIn = File.ReadAllBytes(installed);
             string version = Path.Combine(TestPaths.Site, "version");
             Directory.CreateDirectory(Path.Combine(TestPaths.Site, "0.0.0.1"));
