@@ -42,6 +42,18 @@ namespace Tests
             public IExtension FindExtensionByCLSID(UID extensionCLSID) { return null; }
         }
 
+        /// <summary>
+        /// A host whose window closes once the add-in is set up, before the publisher window opens.
+        /// </summary>
+        class ClosingHostApplication : IApplication
+        {
+            public bool Closed;
+            public IDocument Document { get; set; }
+            public int hWnd { get { if (Closed) throw new InvalidOperationException("The host window is gone."); return 0; } }
+            public object CurrentTool { set { } }
+            public IExtension FindExtensionByCLSID(UID extensionCLSID) { return null; }
+        }
+
         public PublisherTests()
         {
             Directory.CreateDirectory(dataDir);
@@ -194,11 +206,37 @@ namespace Tests
         [Fact]
         public void OpeningListsTheFeatureLayersWithTheVisibleOnesChecked()
         {
+            Registry.CurrentUser.CreateSubKey(UserKey + @"\doc:" + Guid.NewGuid());
+            Registry.CurrentUser.CreateSubKey(UserKey + @"\doc:" + documentId).SetValue("Published Map ID", 7);
             open();
             var list = (CheckedListBox)find("checkedListBoxLayers");
             Assert.Equal(new[] { "points", "roads", "areas", "hidden", "odd" }, onUi(() => list.Items.Cast<object>().Select(item => item.ToString()).ToArray()));
             Assert.Equal(new[] { "points", "roads", "areas", "odd" }, onUi(() => list.CheckedItems.Cast<object>().Select(item => item.ToString()).ToArray()));
             Assert.True(onUi(() => find("buttonPublish").Enabled));
+
+            // Closing clears empty user keys, but not one holding a published map.
+            onUi(() => { ControlSync.Form.Close(); return true; });
+            Assert.True(ui.Join(30000));
+            Assert.Equal(7, documentKey.GetValue("Published Map ID"));
+        }
+
+        [Fact]
+        public void AWindowThatCannotOpenShowsTheErrorAndReturns()
+        {
+            var host = new ClosingHostApplication() { Document = new MxDocumentClass(map, documentId) };
+            var shown = new Thread(() =>
+            {
+                ControlSync.Init(host, TestPaths.InstallDir);
+                host.Closed = true;
+                ControlSync.ShowForm();
+            });
+            shown.SetApartmentState(ApartmentState.STA);
+            shown.IsBackground = true;
+            shown.Start();
+            Form message = null;
+            waitFor(() => (message = Application.OpenForms.Cast<Form>().FirstOrDefault(form => !(form is MainForm) && form.Visible)) != null);
+            message.Invoke(new Action(message.Close));
+            Assert.True(shown.Join(30000));
         }
 
         [Fact]
@@ -292,9 +330,51 @@ namespace Tests
             Assert.Contains("Updating existing map|Done|Map successfully updated.", log());
 
             client.UploadString("https://api.velvonix.com/1/maps/" + mapId, "DELETE", "");
+            Assert.Equal(-1, new GcRest(Persistence.CurrentUserApiKey).GetMapResourceId(mapId));
             publish();
             Assert.Contains("Updating existing map|Error|Cannot update map. Trying to create new one.", log());
             Assert.NotEqual(mapId, (int)documentKey.GetValue("Published Map ID"));
+        }
+
+        [Fact]
+        public void AKeyRevokedWhilePublishingFailsTheUploadsAndLeavesTheMapUnstored()
+        {
+            open();
+            logIn();
+            ControlSync.TaskEventHandler revoke = e =>
+            {
+                if (e.Type == ControlSync.TaskEventType.Start && e.Task.Name == "Publishing data")
+                    GcRest.DeleteApiKey(Persistence.CurrentUserApiKeyId, Persistence.CurrentUserApiKey);
+            };
+            ControlSync.TaskEvent += revoke;
+            try
+            {
+                publish();
+            }
+            finally
+            {
+                ControlSync.TaskEvent -= revoke;
+            }
+            Assert.Contains(log(), row => row.StartsWith("Publishing data|Error|"));
+            Assert.Contains(log(), row => row.StartsWith("Uploading symbols|Error|"));
+            Assert.Contains("Finishing the map|Error|Cannot update map.", log());
+            Assert.Null(documentKey.GetValue("Published Map ID"));
+            Assert.False(onUi(() => find("linkLabelMapUrl").Visible));
+        }
+
+        [Fact]
+        public void ALayerWhoseExportFailedIsWrittenWhenPackedAgain()
+        {
+            open();
+            DataExporter.DummyExport = false;
+            var points = (IFeatureLayer)map.get_Layer(0);
+            File.Delete(Path.Combine(dataDir, "points.shp"));
+            File.Delete(Path.Combine(dataDir, "points.dbf"));
+            Assert.Null(DataExporter.PackFeatureLayer(points, DataExporter.ExportTo.ShapefileGP));
+
+            addLayer("points", true, esriGeometryType.esriGeometryPoint, null);
+            string name = DataExporter.PackFeatureLayer(points, DataExporter.ExportTo.ShapefileGP);
+            Assert.True(File.Exists(Path.Combine(Path.ChangeExtension(DataExporter.CompressedShapefile, null), name)));
         }
 
         [Fact]
@@ -368,6 +448,20 @@ namespace Tests
                 waitFor(() => log().Any(row => row.StartsWith("Updating the add-in")));
                 Assert.Contains("Updating the add-in|Done|The add-in was updated. Restart ArcMap to use it.", log());
                 Assert.Equal("new add-in", File.ReadAllText(installed));
+
+                // An updater that cannot be started fails the update and gives the window back.
+                string updater = Path.Combine(Path.GetDirectoryName(typeof(ControlSync).Assembly.Location), "AutoUpdate.exe");
+                File.Move(updater, updater + ".off");
+                try
+                {
+                    click("buttonUpdate");
+                    waitFor(() => log().Contains("Updating the add-in|Error|The update failed."));
+                    Assert.True(onUi(() => find("buttonUpdate").Enabled));
+                }
+                finally
+                {
+                    File.Move(updater + ".off", updater);
+                }
             }
             finally
             {

@@ -111,6 +111,19 @@ namespace Tests
             Assert.Equal(expr + " > 20 AND " + expr + " <= 50.5", breaks[1].getProperty<string>("whereExpr"));
             Assert.Equal("large", breaks[1].getProperty<string>("label"));
         }
+
+        [Fact]
+        public void ClassBreaksKeepANegativeMinimumAndTopInsideTheirClasses()
+        {
+            var renderer = new ClassBreaksRendererClass() { Field = "POP", MinimumBreak = -10 };
+            renderer.AddBreak(-5, "low", Fill(1));
+            renderer.AddBreak(-2, "high", Fill(2));
+
+            var breaks = analyze(renderer).getProperty<System.Collections.Generic.List<object>>("breaks");
+
+            Assert.Equal("POP > -10.1 AND POP <= -5", breaks[0].getProperty<string>("whereExpr"));
+            Assert.Equal("POP > -5 AND POP <= -1.98", breaks[1].getProperty<string>("whereExpr"));
+        }
     }
 
     public class GcStylesTests

@@ -247,15 +247,17 @@ namespace PublishToVelvoNixAddIn
             loop.Start();
 
             // ShowDialog blocks until the form closes, and Join then waits for the loop to end
-            // before user keys are cleaned up.
-            displayForm();
+            // before user keys are cleaned up. A form that failed to come up never signals the
+            // loop, so the loop is aborted instead.
+            if (!displayForm())
+                loop.Abort();
 
             loop.Join();
 
             Persistence.ClearEmptyUserKeys();
         }
 
-        private static void displayForm()
+        private static bool displayForm()
         {
             try
             {
@@ -263,11 +265,14 @@ namespace PublishToVelvoNixAddIn
                 Form.Shown += (sender, e) => { updateThread = new Thread(checkAndUpdate); updateThread.Start(); };
                 Form.ReadyToPopulateLayers();
 				Form.ShowDialog(new WindowWrapper((IntPtr)ArcMap.Application.hWnd));
+				return true;
             }
             catch (Exception e)
             {
 				MessageBox.Show(string.Format("An error has occured: \n{0}", e.Message));
-				Form.Close();
+				if (Form != null)
+					Form.Close();
+				return false;
 			}
 		}
 
@@ -337,7 +342,8 @@ namespace PublishToVelvoNixAddIn
 
 		/// <summary>
 		/// On Windows major version 6 or later the updater is started elevated. The thread waits
-		/// for the updater to exit and passes its exit code to the form.
+		/// for the updater to exit and passes its exit code to the form, or the error code when
+		/// it cannot be started.
 		/// </summary>
 		private static void doUpdate()
 		{
@@ -351,7 +357,18 @@ namespace PublishToVelvoNixAddIn
 			scriptInfo.FileName = dir + "AutoUpdate.exe";
 			scriptInfo.Arguments = ArcMapApplication.ShortVersion;
 			scriptInfo.WorkingDirectory = pathOrigin;
-			Process updaterScript = Process.Start(scriptInfo);
+			Process updaterScript;
+			try
+			{
+				updaterScript = Process.Start(scriptInfo);
+			}
+			catch (System.ComponentModel.Win32Exception e)
+			{
+				// The updater did not start, for example because the elevation prompt was
+				// declined, so the update is reported as failed.
+				Form.Invoke(new Action<int>(Form.FinishUpdate), e.NativeErrorCode);
+				return;
+			}
 			updaterScript.WaitForExit();
 			Form.Invoke(new Action<int>(Form.FinishUpdate), updaterScript.ExitCode);
 		}
@@ -612,9 +629,7 @@ namespace PublishToVelvoNixAddIn
 					uploadDataTask.Status = PublishTask.PublishTaskStatus.InProgress;
 					raiseTaskEvent(TaskEventType.Start, uploadDataTask);
 
-					rest.Upload("gdbupload", gdbPath, resourceFolder, uploadDataTask);
-
-					uploadDataTask.Status = PublishTask.PublishTaskStatus.Done;
+					uploadDataTask.Status = rest.Upload("gdbupload", gdbPath, resourceFolder, uploadDataTask) ? PublishTask.PublishTaskStatus.Done : PublishTask.PublishTaskStatus.Error;
 					raiseTaskEvent(TaskEventType.End, uploadDataTask);
 				}
 			}
@@ -640,10 +655,11 @@ namespace PublishToVelvoNixAddIn
 					raiseTaskEvent(TaskEventType.Start, uploadIconsTask);
 
                     var remoteDir = String.Format("{0}/{1}", resourceFolder, Symbology.SymbolUploadDirName);
+                    var uploaded = true;
                     icons.ForEach((filename) =>
-                        rest.Upload("iconupload", filename, remoteDir, uploadIconsTask));
+                        uploaded &= rest.Upload("iconupload", filename, remoteDir, uploadIconsTask));
 
-					uploadIconsTask.Status = PublishTask.PublishTaskStatus.Done;
+					uploadIconsTask.Status = uploaded ? PublishTask.PublishTaskStatus.Done : PublishTask.PublishTaskStatus.Error;
 					raiseTaskEvent(TaskEventType.End, uploadIconsTask);
                 }
             }
@@ -678,8 +694,18 @@ namespace PublishToVelvoNixAddIn
             }
 
 			// Runs without the suffix, so it removes "(unfinished)" and applies the visibility
-			// chosen in the form.
-			updateMap(mapId.Value, Form.mapVisibility());
+			// chosen in the form. When that fails, the map stays unfinished and is not stored.
+			if (!updateMap(mapId.Value, Form.mapVisibility()))
+			{
+				raiseTaskEvent(TaskEventType.Error, new PublishTask()
+				{
+					Name = "Finishing the map",
+					Status = PublishTask.PublishTaskStatus.Error,
+					Message = "Cannot update map."
+				});
+				raiseProcessingEvent(ProcessingEventType.Error, "Cannot update map.");
+				return null;
+			}
 			raiseProcessingEvent(ProcessingEventType.End);
 
 			// The map name is inserted into the URL as it is, without escaping.

@@ -111,8 +111,6 @@ namespace PublishToVelvoNixAddIn {
             // without writing anything.
             if (DummyExport || Datasource.existing_datasource.Contains(layerName))
                 return layerName + ".shp";
-            else
-                Datasource.existing_datasource.Add(layerName);
 
             Directory.CreateDirectory(shpDirPath);
 
@@ -130,6 +128,8 @@ namespace PublishToVelvoNixAddIn {
             IExportOperation expOp = new ExportOperation();
             // The form handle is passed as the parent window for the export operation.
             expOp.ExportFeatureClass(inDatasetName, null, null, null, outDatasetName as IFeatureClassName, (int)ControlSync.Form.Handle);
+            // Registered only once written, so a failed export is tried again on the next request.
+            Datasource.existing_datasource.Add(layerName);
 
             // Marks the zip as stale so the next request rebuilds it.
             modified = true;

@@ -120,6 +120,10 @@ namespace PublishToVelvoNixAddIn
 		static WebClient client = null;
 		static void client_UploadFileCompleted(object sender, UploadFileCompletedEventArgs e)
 		{
+			// A failed or cancelled upload drops the client before the wait is released, so
+			// Upload returns false for it.
+			if (e.Error != null || e.Cancelled)
+				client = null;
 			uploadDone.Set();
 		}
 		
@@ -153,8 +157,8 @@ namespace PublishToVelvoNixAddIn
 				client.UploadFileAsync(new Uri(BaseUrl() + "/" + path), fileName);
 				uploadDone.WaitOne();
 
-				// CancelCurrentUpload sets client to null before releasing the wait, so a
-				// cancelled upload returns false.
+				// The completion handler and CancelCurrentUpload set client to null before
+				// releasing the wait, so a failed or cancelled upload returns false.
 				var returnVal = (client != null);
 				client = null;
 				return returnVal;
@@ -401,7 +405,7 @@ namespace PublishToVelvoNixAddIn
 			var request = new RestRequest(string.Format("maps/{0}", mapId), Method.GET);
 			var response = GetResponse(request);
 				
-			if (response.ResponseStatus == ResponseStatus.Completed)
+			if (response.ResponseStatus == ResponseStatus.Completed && response.StatusCode == HttpStatusCode.OK)
 			{
 				var json = JObject.Parse(response.Content);
 				return json.Value<int>("resource_id");

@@ -91,6 +91,7 @@ namespace PublishToVelvoNixAddIn {
             d.FinishDrawing();
             // The device context must be released before the bitmap is encoded or saved.
             g.ReleaseHdc();
+            g.Dispose();
             
             string path = null;
 
@@ -110,8 +111,10 @@ namespace PublishToVelvoNixAddIn {
             string name = getIconName(sBuilder.ToString(), out path);
 
             // In dummy mode the name is computed but nothing is written.
-            if (DummyExport)
+            if (DummyExport) {
+                bmp.Dispose();
                 return name;
+            }
 
             // Save image
             try {
@@ -123,6 +126,8 @@ namespace PublishToVelvoNixAddIn {
                 return name;
             } catch (Exception) {
                 return null;
+            } finally {
+                bmp.Dispose();
             }
         }
 

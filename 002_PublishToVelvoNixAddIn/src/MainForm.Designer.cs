@@ -17,6 +17,13 @@ namespace PublishToVelvoNixAddIn
             {
                 components.Dispose();
             }
+            // A window that was never shown is disposed without closing, so it leaves the events
+            // here.
+            if (disposing)
+            {
+                ControlSync.TaskEvent -= onTaskEvent;
+                ControlSync.ProcessingEvent -= onProcessingEvent;
+            }
             base.Dispose(disposing);
         }
 

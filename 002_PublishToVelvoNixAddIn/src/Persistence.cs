@@ -104,7 +104,7 @@ namespace PublishToVelvoNixAddIn
 				perUserSettings.GetSubKeyNames().Where(name =>
 	        	{
 	        		var userRegKey = perUserSettings.OpenSubKey(name);
-	        		var isEmpty = userRegKey.ValueCount == 0 && (userRegKey.SubKeyCount == 0 || userRegKey.GetSubKeyNames().Any(subkeyName =>
+	        		var isEmpty = userRegKey.ValueCount == 0 && (userRegKey.SubKeyCount == 0 || userRegKey.GetSubKeyNames().All(subkeyName =>
 	        		{
 	        			var s = userRegKey.OpenSubKey(subkeyName);
 						var b = s.ValueCount == 0;

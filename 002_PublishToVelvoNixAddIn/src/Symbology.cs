@@ -145,24 +145,25 @@ namespace PublishToVelvoNixAddIn {
 
                             double minValue;
                             double maxValue;
-                            // The first class's lower bound is MinimumBreak scaled by 0.99, so the
-                            // strict ">" test still includes the minimum for a positive value. For
-                            // example, a minimum of 10 gives 9.9.
+                            // The first class's lower bound lies 1% of MinimumBreak's size below it
+                            // (1 below a minimum of 0), so the strict ">" test still includes the
+                            // minimum. For example, a minimum of 10 gives 9.9 and -10 gives -10.1.
                             if (i == 0) {
-                                minValue = renderer.MinimumBreak * 0.99;
+                                minValue = renderer.MinimumBreak == 0 ? -1 : renderer.MinimumBreak - Math.Abs(renderer.MinimumBreak) * 0.01;
                             } else {
                                 minValue = renderer.get_Break(i - 1);
                             }
-                            // The last class's upper bound is scaled by 1.01, so the top value
-                            // stays inside the class. For example, a break of 50 gives 50.5.
+                            // The last class's upper bound lies 1% of the break's size above it, so
+                            // the top value stays inside the class. For example, a break of 50
+                            // gives 50.5.
                             if (i == n - 1) {
-                                maxValue = renderer.get_Break(i) * 1.01;
+                                maxValue = renderer.get_Break(i) + Math.Abs(renderer.get_Break(i)) * 0.01;
                             } else {
                                 maxValue = renderer.get_Break(i);
                             }
                             // Every class is a half-open range that excludes its lower bound and
                             // includes its upper bound.
-                            cond = string.Format("{0} > {1} AND {0} <= {2}", normField, minValue, maxValue);
+                            cond = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} > {1} AND {0} <= {2}", normField, minValue, maxValue);
                         }
 
                         lst.Add(new {

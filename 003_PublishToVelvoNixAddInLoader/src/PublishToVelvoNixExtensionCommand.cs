@@ -37,15 +37,15 @@ namespace PublishToVelvoNixAddInLoader
             {
 
                 // If the extension constructor failed, the type is null and this call throws. The
-                // exception is traced and m_bitmap stays null.
+                // exception is traced, m_bitmap stays null and the command has no bitmap.
                 m_bitmap = (Bitmap)PublishToVelvoNixExtension.velvonixPublishButton.InvokeMember("GetIcon", BindingFlags.InvokeMethod, Type.DefaultBinder, null, new object[] { "main" });
             }
             catch (Exception e)
             {
                 Trace.WriteLine(e.Message, "Invalid Bitmap");
             }
-            // Throws when m_bitmap is null, so a missing icon makes the command fail to construct.
-            m_hBitmap = m_bitmap.GetHbitmap();
+            if (m_bitmap != null)
+                m_hBitmap = m_bitmap.GetHbitmap();
         }
 
         /// <summary>

@@ -27,15 +27,16 @@ namespace PublishToVelvoNixAddInLoader
         {
             try
             {
-                // Uses the "help" icon from the plug-in. Failure leaves m_bitmap null, and
-                // GetHbitmap then throws.
+                // Uses the "help" icon from the plug-in. Failure leaves m_bitmap null, and the
+                // command then has no bitmap.
                 m_bitmap = (Bitmap)PublishToVelvoNixExtension.velvonixPublishButton.InvokeMember("GetIcon", BindingFlags.InvokeMethod, Type.DefaultBinder, null, new object[] { "help" });
             }
             catch (Exception e)
             {
                 Trace.WriteLine(e.Message, "Invalid Bitmap");
             }
-            m_hBitmap = m_bitmap.GetHbitmap();
+            if (m_bitmap != null)
+                m_hBitmap = m_bitmap.GetHbitmap();
         }
 
         /// <summary>

@@ -27,14 +27,15 @@ namespace PublishToVelvoNixAddInLoader
         {
             try
             {
-                // A failure is only traced. A null bitmap then throws at GetHbitmap below.
+                // A failure is only traced, and the command then has no bitmap.
                 m_bitmap = (Bitmap)PublishToVelvoNixExtension.velvonixPublishButton.InvokeMember("GetIcon", BindingFlags.InvokeMethod, Type.DefaultBinder, null, new object[] { "browser" });
             }
             catch (Exception e)
             {
                 Trace.WriteLine(e.Message, "Invalid Bitmap");
             }
-            m_hBitmap = m_bitmap.GetHbitmap();
+            if (m_bitmap != null)
+                m_hBitmap = m_bitmap.GetHbitmap();
         }
 
         /// <summary>

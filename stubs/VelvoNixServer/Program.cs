@@ -237,7 +237,14 @@ static IResult Json(HttpContext ctx, int status, JsonNode body, string? created 
 
 static int User(HttpContext ctx) => (int)ctx.Items["user"]!;
 
-static async Task<JsonObject> Body(HttpContext ctx) => (JsonObject)(await JsonNode.ParseAsync(ctx.Request.Body))!;
+// Mono's request stream can report a write as cancelled when the answer comes in before the write
+// has returned, so a request with a body is answered after a short pause.
+static async Task<JsonObject> Body(HttpContext ctx)
+{
+    var body = (JsonObject)(await JsonNode.ParseAsync(ctx.Request.Body))!;
+    await Task.Delay(50);
+    return body;
+}
 
 static int MapOf(JsonObject body) => body["mapId"] is JsonValue v && v.TryGetValue(out int id) ? id : 0;
 
