@@ -17,8 +17,8 @@ namespace PublishToVelvoNixAddIn
             {
                 components.Dispose();
             }
-            // A window that was never shown is disposed without closing, so it leaves the events
-            // here.
+            // A window that was never shown is disposed without closing, so its handlers are also
+            // removed here.
             if (disposing)
             {
                 ControlSync.TaskEvent -= onTaskEvent;
