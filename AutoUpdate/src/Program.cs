@@ -49,11 +49,11 @@ namespace AutoUpdate
                     }
 
                     foreach (var fileName in Directory.GetFiles("update-tmp", "*.*")) {
-                        string test = Path.GetFileName(fileName);
-                        if (File.Exists(test)) {
-                            File.Delete(test);
+                        string name = Path.GetFileName(fileName);
+                        if (File.Exists(name)) {
+                            File.Delete(name);
                         }
-                        File.Move(fileName, test);
+                        File.Move(fileName, name);
                     }
                     Directory.Delete("update-tmp");
                     Environment.Exit(0);

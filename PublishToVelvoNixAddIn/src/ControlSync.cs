@@ -167,9 +167,9 @@ namespace PublishToVelvoNixAddIn
 		private static string pathOrigin = "";
 		private static Thread updateThread = null;
 
-        public static void Init(IApplication m_application, string path)
+        public static void Init(IApplication application, string path)
         {
-            ArcMap.Application = m_application;
+            ArcMap.Application = application;
             ArcMap.Application.CurrentTool = null;
             
             dllPath = path;
@@ -761,7 +761,7 @@ namespace PublishToVelvoNixAddIn
         /// Visibility is "t" or "f". "t" also publishes the map resource publicly, and the result
         /// is false if that resource id cannot be found. Any exception returns false.
         /// </summary>
-        private static bool updateMap(int mapId, string visilibity = "f", string nameSuffix = "")
+        private static bool updateMap(int mapId, string visibility = "f", string nameSuffix = "")
         {
             var fullExtent = ArcMapApplication.MxDocument.ActiveView.FullExtent;
             try
@@ -773,10 +773,10 @@ namespace PublishToVelvoNixAddIn
                     canvasExtentText = ArcMapApplication.Map.Description,
                     projection = esriToProj4(ArcMapApplication.Map.SpatialReference.FactoryCode),
                     projectionText = Util.convertUnit(ArcMapApplication.Map.MapUnits),
-                    visibility = visilibity
+                    visibility = visibility
                 }, mapId);
 
-                if (result && visilibity == "t")
+                if (result && visibility == "t")
                 {
 					int resourceId = rest.GetMapResourceId(mapId);
 					if (resourceId > -1)

@@ -38,7 +38,7 @@ namespace PublishToVelvoNixAddIn {
             get {
                 bool status = true;
                 if (modified == true)
-                    status = compressOutputputShapefiles();
+                    status = compressOutputShapefiles();
                 if (status)
                     return shpZipFilePath;
                 else
@@ -163,7 +163,7 @@ namespace PublishToVelvoNixAddIn {
             return layerdataset.Name + "_" + Util.getMd5Hash(duplicateString);
         }
 
-        private static bool compressOutputputShapefiles() {
+        private static bool compressOutputShapefiles() {
             Util.Zip.ZipLevel = 5;
             DirectoryInfo di = new DirectoryInfo(shpDirPath);
             if (!di.Exists)

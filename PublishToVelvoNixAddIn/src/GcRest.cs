@@ -329,11 +329,11 @@ namespace PublishToVelvoNixAddIn
 			try
 			{
 				// Key label includes today's date in the current culture's short date format.
-				string now = string.Format("VelvoNix publisher for ArcMap on {0:d}", DateTime.Now);
+				string label = string.Format("VelvoNix publisher for ArcMap on {0:d}", DateTime.Now);
 				
 				var request = new RestRequest("keys.json", Method.POST);
 				request.RequestFormat = DataFormat.Json;
-				request.AddJsonBody(new { realname = now });
+				request.AddJsonBody(new { realname = label });
 				
 				// A session header takes the place of the username and password.
 				if (session != null)
