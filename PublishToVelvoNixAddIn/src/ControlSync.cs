@@ -112,7 +112,6 @@ namespace PublishToVelvoNixAddIn
                 if (tasks.Keys.Contains(task.Id))
                 {
                     var taskAndLog = tasks[task.Id];
-                    var logItem = taskAndLog.LogItem;
                     int logIdx = taskAndLog.LogIndex.Value;
                     if (ControlSync.Form.LogView.InvokeRequired)
                     {

@@ -77,8 +77,7 @@ namespace PublishToVelvoNixAddIn
 			request.AddHeader("Accept", "application/json");
 			request.OnBeforeDeserialization = emptyJsonResponseHandler;
 			
-			var response = client.Execute<T>(request);
-			return response;
+			return client.Execute<T>(request);
 		}
 		
 		private static IRestResponse getResponse(RestRequest request, string apiKey)
@@ -110,8 +109,7 @@ namespace PublishToVelvoNixAddIn
 			{
 				// Throws if the body is not JSON or has no "data" array; callers get null only
 				// when there is no response.
-				var values = (JObject.Parse(response.Content)["data"] as JArray);
-				return values;
+				return JObject.Parse(response.Content)["data"] as JArray;
 			}
 			return null;
 		}
